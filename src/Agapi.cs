@@ -552,7 +552,7 @@ namespace Melreren
 
             List<PoseEvent> newPoses = new List<PoseEvent>();
             foreach (AgapiNative.Event e in events)
-                if (e.type == (uint)AgapiNative.EventType.EVENT_POSE)
+                if (e.type == (uint)EventType.POSE)
                     newPoses.Add(new PoseEvent(e));
 
             // Children are linked before any handler runs, so handlers see childEvents already
@@ -606,7 +606,7 @@ namespace Melreren
             // Transition events are passed through as they arrive, with no state kept between
             // frames.
             foreach (AgapiNative.Event e in events)
-                if (e.type == (uint)AgapiNative.EventType.EVENT_TRANSITION)
+                if (e.type == (uint)EventType.TRANSITION)
                     onTransitionEvent(new TransitionEvent(e));
         }
 
@@ -617,7 +617,7 @@ namespace Melreren
 
             // Path events are also passed straight through, with no state kept between frames.
             foreach (AgapiNative.Event e in events)
-                if (e.type == (uint)AgapiNative.EventType.EVENT_PATH)
+                if (e.type == (uint)EventType.PATH)
                     onPathEvent(new PathEvent(e));
         }
     }

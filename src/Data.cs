@@ -88,6 +88,7 @@ namespace Melreren
         LEFT = (int)HORIZONTAL_LEFT | (int)VERTICAL_LEFT | (int)OBLIQUE_LEFT,    /**< From left */
         RIGHT = (int)HORIZONTAL_RIGHT | (int)VERTICAL_RIGHT | (int)OBLIQUE_RIGHT, /**< From right */
         ALL = (int)LEFT | (int)RIGHT,    /**< Any direction */
+        ANGLE_SIDE = ALL,                /**< Any angle on either side */
     }
 
     /** Enum for narrowing event filters on the pose events
@@ -138,5 +139,11 @@ namespace Melreren
         DEPTH_HOLO16 = 5,       /**< Hololens 16bit depth format */
         DEPTH_PICO16 = 6,       /**< Picoflexx 16bit depth format */
         DEPTH_PMDRAW = 7,       /**< PMD Cam raw depth format, encoded with 3 frequencies, decode through PMDCamera API */
+    }
+
+    /** Status codes returned by the native library */
+    public enum AgapiError : int
+    {
+        NoErr = 0,              /**< Success */
     }
 }
