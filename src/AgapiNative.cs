@@ -287,6 +287,7 @@ namespace Melreren
 
 			frame.colorFormat = (byte)f.colorFormat;
 			frame.origin = f.origin;
+			frame.stride = (UInt16)f.stride;
 
 			// A zero timestamp leaves the previous frame's timestamp in place, because frame is a
 			// static reused across calls.

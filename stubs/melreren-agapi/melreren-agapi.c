@@ -278,3 +278,186 @@ const char *agapi_get_product_profiles(void)
     pthread_mutex_unlock(&lock);
     return text ? text : "";
 }
+
+/* Detection. A frame is a label image: a pixel's value & 0x7F is a pose code (0 is background),
+ * & 0x80 marks it pressed. All pixels of one code form one object. */
+#define CODES 128
+#define EVENT_PATH 1
+#define EVENT_TRANSITION 2
+#define EVENT_POSE 3
+
+typedef struct { int present, pixels, pressed, minx, miny, maxx, maxy; Item item; } Object;
+
+static Object previous[CODES];
+static uint32_t next_uid = 1;
+
+static const char *payload(uint32_t pose)
+{
+    int i = find_panel_set(pose, NULL);
+    return i >= 0 ? panel_sets[i].payload_start : NULL;
+}
+
+static Rect3dF rect(float x, float y, float z, float width, float height)
+{
+    return (Rect3dF){ x, y, z, width, height, { 0, 1, 0, 0 } };
+}
+
+static void describe(Object *o, uint32_t code, const Frame *f)
+{
+    float w = o->maxx - o->minx + 1, h = o->maxy - o->miny + 1;
+    float cx = o->minx + w / 2, cy = o->miny + h / 2;
+    float shortest = f->width < f->height ? f->width : f->height;
+    double angle = atan2(h, w) * 180 / M_PI;
+    int band = angle < 22.5 ? 16 : angle >= 67.5 ? 18 : 20;
+    Item *item = &o->item;
+    Object *old = &previous[code];
+
+    memset(item, 0, sizeof *item);
+    item->pose = code;
+    item->orientation = 1u << (band + (cx < f->width / 2.0f ? 0 : 1));
+    if (tracking && old->present) {
+        item->uid = old->item.uid;
+        item->age_in_frames = old->item.age_in_frames + 1;
+        item->entry_time = old->item.entry_time;
+    } else {
+        item->uid = next_uid++;
+        item->age_in_frames = 1;
+        item->entry_time = f->timestamp;
+    }
+    item->latest_time = f->timestamp;
+    item->rel_image = rect(cx / shortest, cy / shortest, 0, w / shortest, h / shortest);
+    double fx = f->LICC[0], fy = f->LICC[1];
+    if (fx != 0 && fy != 0)
+        item->abs_camera = rect((cx - f->LICC[2]) * 500 / fx, (cy - f->LICC[3]) * 500 / fy, -500, w * 500 / fx, h * 500 / fy);
+    item->rel_area = rect(cx / f->width, cy / f->height, 0, w / f->width, h / f->height);
+    item->strength = o->pixels / (w * h);
+    item->property_flags = o->pressed ? 1 : 0;
+}
+
+/* A pose registration of the code holding the orientation bit, or an enabled forced mask of a
+ * registered pose holding it. */
+static int pose_registered(const Item *item)
+{
+    int registered = 0;
+    for (int i = 0; i < poses.n; i++) {
+        if (poses.e[i].key[0] != item->pose) continue;
+        if (poses.e[i].key[1] & item->orientation) return 1;
+        registered = 1;
+    }
+    return registered && forced_enabled[item->pose] && (forced_mask[item->pose] & item->orientation);
+}
+
+/* A cond registration whose parent's object is present with the child's centre in the region
+ * links the child to it, its area relative to the parent's box. */
+static int child_of_present_parent(Object *o, const Object *objects)
+{
+    for (int i = 0; i < conds.n; i++) {
+        const Entry *e = &conds.e[i];
+        if (e->key[0] != o->item.pose || e->key[1] >= CODES || !objects[e->key[1]].present) continue;
+        const Object *parent = &objects[e->key[1]];
+        float pw = parent->maxx - parent->minx + 1, ph = parent->maxy - parent->miny + 1;
+        float w = o->maxx - o->minx + 1, h = o->maxy - o->miny + 1;
+        float x = (o->minx + w / 2 - parent->minx) / pw, y = (o->miny + h / 2 - parent->miny) / ph;
+        if (x < e->region[0] || x > e->region[0] + e->region[2] || y < e->region[1] || y > e->region[1] + e->region[3])
+            continue;
+        o->item.parent_uid = parent->item.uid;
+        o->item.rel_area = rect(x, y, 0, w / pw, h / ph);
+        return 1;
+    }
+    return 0;
+}
+
+static char *copy(const char *text)
+{
+    return text ? strdup(text) : NULL;
+}
+
+static Event *add_event(EventList *list, uint32_t type, const Item *item, const Item *old)
+{
+    Event *e = &list->data[list->total++];
+    memset(e, 0, sizeof *e);
+    e->type = type;
+    e->item = *item;
+    e->item.object_string = copy(payload(item->pose));
+    if (old) {
+        e->itemOld = *old;
+        e->itemOld.object_string = copy(payload(old->pose));
+    }
+    return e;
+}
+
+int agapi_detect(const Frame *f, EventList *list)
+{
+    static Object current[CODES];
+    memset(list, 0, sizeof *list);
+    if (!f->data || (f->colorFormat != 0 && f->colorFormat != 1)) return 1;
+
+    pthread_mutex_lock(&lock);
+    memset(current, 0, sizeof current);
+    int stride = f->stride ? f->stride : f->width;
+    for (int y = 0; y < f->height; y++) {
+        int row = f->origin & 1 ? f->height - 1 - y : y;
+        for (int x = 0; x < f->width; x++) {
+            uint8_t value = f->data[row * stride + (f->origin & 2 ? f->width - 1 - x : x)];
+            Object *o = &current[value & 0x7F];
+            if (!(value & 0x7F)) continue;
+            if (!o->present) {
+                o->present = 1;
+                o->minx = o->maxx = x;
+                o->miny = o->maxy = y;
+            }
+            o->pixels++;
+            o->pressed |= value & 0x80;
+            if (x < o->minx) o->minx = x;
+            if (x > o->maxx) o->maxx = x;
+            if (y > o->maxy) o->maxy = y;
+        }
+    }
+    for (uint32_t code = 1; code < CODES; code++)
+        if (current[code].present) describe(&current[code], code, f);
+
+    list->data = malloc((CODES + transitions.n + paths.n) * sizeof(Event));
+    for (uint32_t code = 1; code < CODES; code++) {
+        Object *o = &current[code];
+        if (o->present && (child_of_present_parent(o, current) || pose_registered(&o->item)))
+            add_event(list, EVENT_POSE, &o->item, NULL);
+    }
+    list->totalPoses = list->total;
+
+    for (int i = 0; i < transitions.n; i++) {
+        const uint32_t *k = transitions.e[i].key;
+        if (k[0] >= CODES || k[2] >= CODES) continue;
+        const Object *in = &previous[k[0]], *out = &current[k[2]];
+        if (in->present && (in->item.orientation & k[1]) && !current[k[0]].present && out->present && (out->item.orientation & k[3]))
+            add_event(list, EVENT_TRANSITION, &out->item, &in->item);
+    }
+    list->totalTransitions = list->total - list->totalPoses;
+
+    for (int i = 0; i < paths.n; i++) {
+        const uint32_t *k = paths.e[i].key;
+        if (k[0] >= CODES) continue;
+        const Object *before = &previous[k[0]], *now = &current[k[0]];
+        if (!before->present || !now->present || !(before->item.orientation & k[1]) || !(now->item.orientation & k[1])) continue;
+        float dx = now->item.rel_image.x - before->item.rel_image.x, dy = now->item.rel_image.y - before->item.rel_image.y;
+        if (dx == 0 && dy == 0) continue;
+        Event *e = add_event(list, EVENT_PATH, &now->item, &before->item);
+        e->path_type = k[2];
+        e->path_motion[0] = dx;
+        e->path_motion[1] = dy;
+    }
+    list->totalPaths = list->total - list->totalPoses - list->totalTransitions;
+
+    memcpy(previous, current, sizeof previous);
+    pthread_mutex_unlock(&lock);
+    return 0;
+}
+
+void agapi_free_events(EventList *list)
+{
+    for (uint32_t i = 0; i < list->total; i++) {
+        free(list->data[i].item.object_string);
+        free(list->data[i].itemOld.object_string);
+    }
+    free(list->data);
+    memset(list, 0, sizeof *list);
+}
