@@ -51,8 +51,7 @@ namespace Melreren
             public bool flipped
             {
                 get { return (origin & 1) == 1; }
-                // Setting false leaves bit 0 of origin as it is. Only a true value changes origin.
-                set { if (value) origin |= 1; }
+                set { if (value) origin |= 1; else origin &= 0xFE; }
             }
 
             public System.IntPtr imagePtr { get { return _imagePtr; } }
@@ -289,9 +288,8 @@ namespace Melreren
         public virtual bool RegisterPath(Pose pose, ItemOrientation itemOrientation, Path path)
         {
 
-            // For M001, the caller's orientation is replaced with ALL before registering.
-            // UnregisterPath passes the orientation unchanged, so unregistering M001 is sent with
-            // the orientation the caller gives.
+            // For M001, the caller's orientation is replaced with ALL before registering, and
+            // UnregisterPath does the same.
             if (pose == Pose.M001) {
                 itemOrientation = ItemOrientation.ALL;
             }
@@ -319,6 +317,9 @@ namespace Melreren
         /** <summary>Unregistration of paths</summary> */
         public virtual bool UnregisterPath(Pose pose, ItemOrientation itemOrientation, Path path)
         {
+            if (pose == Pose.M001) {
+                itemOrientation = ItemOrientation.ALL;
+            }
             return AgapiNative.RegisterPath((uint)pose, (uint)itemOrientation, (uint)path, -1) == 0;
         }
 
@@ -495,7 +496,9 @@ namespace Melreren
 
             //Detect and fetch the events
             AgapiNative.Event[] events = AgapiNative.Detect(frame);
-            triggerEvents(events);
+            // No detection ran for a frame without an image: no events, and the poses stay current.
+            if (events != null)
+                triggerEvents(events);
         }
 
         /* <summary>For internal testing - you shouldn't need to access this</summary> */
@@ -544,10 +547,9 @@ namespace Melreren
 
         void triggerPoseEvents(AgapiNative.Event[] events)
         {
-            // With no onPoseEvent subscriber, currentPoses is not updated. Lost-pose events are
-            // then never raised, and the first frame after someone subscribes reports every pose
-            // as new.
-            if (onPoseEvent == null)
+            // With no subscriber to either event, currentPoses is not updated, and the first frame
+            // after someone subscribes reports every pose as new.
+            if (onPoseEvent == null && onPoseLostEvent == null)
                 return;
 
             List<PoseEvent> newPoses = new List<PoseEvent>();

@@ -56,4 +56,22 @@ public class BackgroundDetectionTests : AgapiTest
         PathEvent p = Assert.Single(paths);
         Assert.True(p.Equals(Pose.M001, Path.DEPTH));
     }
+
+    [Fact]
+    public void AnM001PathUnregistersWithTheOrientationItWasRegisteredWith()
+    {
+        Assert.True(unityAgapi.RegisterPath(Pose.M001, Orientation.LEFT, Path.DEPTH));
+        Assert.True(unityAgapi.UnregisterPath(Pose.M001, Orientation.LEFT, Path.DEPTH));
+
+        // A pause and resume registers again only the M001 paths still counted.
+        Input.gyro.rotationRateUnbiased = new Vector3(0, 1, 0);
+        unityAgapi.Update();
+        Input.gyro.rotationRateUnbiased = new Vector3(0, 0, 0);
+        Thread.Sleep(250);
+        unityAgapi.Update();
+        DetectInBackground(Frame(Draw((Pose.M001, 5, 5, 10, 10))));
+        DetectInBackground(Frame(Draw((Pose.M001, 9, 5, 10, 10))));
+
+        Assert.Empty(paths);
+    }
 }

@@ -159,4 +159,43 @@ public class DetectionTests : AgapiTest
         Assert.True(p501.fingerClicked);
         Assert.Null(p501.data);
     }
+
+    [Fact]
+    public void FlippedSetsAndClearsOnlyBitZeroOfOrigin()
+    {
+        var frame = Frame(Draw());
+        frame.origin = 2;
+#pragma warning disable CS0618
+        frame.flipped = true;
+        Assert.Equal(3, frame.origin);
+        frame.flipped = false;
+        Assert.False(frame.flipped);
+#pragma warning restore CS0618
+        Assert.Equal(2, frame.origin);
+    }
+
+    [Fact]
+    public void ALostPoseIsHeardWithoutAPoseListener()
+    {
+        agapi.onPoseEvent -= OnPose;
+        Assert.True(agapi.RegisterPose(Pose.P001, Orientation.LEFT, 45));
+
+        Detect(LeftP001);
+        Detect();
+
+        Assert.True(Assert.Single(lost).Equals(Pose.P001));
+    }
+
+    [Fact]
+    public void AFrameWithNoImageRaisesNothingAndKeepsThePoses()
+    {
+        Assert.True(agapi.RegisterPose(Pose.P001, Orientation.LEFT, 45));
+
+        Detect(LeftP001);
+        agapi.Detect(Frame(new byte[0]));
+        Detect(LeftP001);
+
+        Assert.Equal(new[] { true, false }, poses.Select(p => p.isNew));
+        Assert.Empty(lost);
+    }
 }
