@@ -5,9 +5,6 @@ using UnityEngine;
 using Xunit;
 using static Melreren.CalibrationReader;
 
-// The plug-in and the native library hold global state, so tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class CalibrationTests
 {
     static CalibrationFile.CalibratedData Section(float first)

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Melreren;
+using Xunit;
+
+// The plug-in and the native library hold global state, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// The native library keeps its registrations, settings and last frame between tests: each test
