@@ -20,9 +20,11 @@ namespace UnityEngine
 
     public static class Time
     {
+        private static readonly DateTime processStart = Process.GetCurrentProcess().StartTime;
+
         public static float realtimeSinceStartup
         {
-            get { return (float)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; }
+            get { return (float)(DateTime.Now - processStart).TotalSeconds; }
         }
     }
 }
