@@ -453,7 +453,7 @@ namespace Melreren
         }
         public bool SetMultiThreading(bool enable)
         {
-            return AgapiNative.SetMultiThreading(enable ? (uint)0 : (uint)1) == 0;
+            return AgapiNative.SetMultiThreading(enable ? (uint)1 : (uint)0) == 0;
         }
 
         public bool SetDetectBothHands(Pose pose, bool enable)

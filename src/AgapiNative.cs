@@ -360,8 +360,11 @@ namespace Melreren
 		}
 
 		[DllImport("melreren-agapi", EntryPoint = "agapi_get_lib_version")]
-		[return: MarshalAs(UnmanagedType.LPStr)]
-		public static extern string GetLibVersion();
+		private static extern IntPtr GetLibVersionImpl();
+		public static string GetLibVersion()
+		{
+			return Marshal.PtrToStringAnsi(GetLibVersionImpl());
+		}
 
 		[DllImport("melreren-agapi", EntryPoint = "agapi_get_fps")]
 		public static extern float GetFps();

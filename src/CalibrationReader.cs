@@ -136,8 +136,8 @@ namespace Melreren
 
             try
             {
-                // JsonUtility fills only fields it finds; sections absent from the JSON stay null,
-                // which the per-type checks below depend on.
+                // Unity's JsonUtility creates every section, absent from the JSON or not, so a
+                // section counts only when its matrix has entries.
                 CalibrationFile inputData = JsonUtility.FromJson<CalibrationFile>(dataAsJson);
 
                 if (inputData != null)
@@ -145,7 +145,7 @@ namespace Melreren
                     switch (type)
                     {
                         case CalibrationType.LEFT_EYE:
-                            if (inputData.left != null)
+                            if (inputData.left != null && inputData.left.matrix?.Count > 0)
                             {
                                 Calibration = GetMatrix4x4(inputData.left.matrix);
                                 return true;
@@ -155,7 +155,7 @@ namespace Melreren
                             break;
                         case CalibrationType.RIGHT_EYE:
                             // send the right-eye calibrtion
-                            if (inputData.right != null)
+                            if (inputData.right != null && inputData.right.matrix?.Count > 0)
                             {
                                 Calibration = GetMatrix4x4(inputData.right.matrix);
                                 return true;
@@ -165,7 +165,7 @@ namespace Melreren
                             break;
                         case CalibrationType.PMD_SENSOR:
                             // send the camera calibration
-                            if (inputData.pmd != null)
+                            if (inputData.pmd != null && inputData.pmd.matrix?.Count > 0)
                             {
                                 Calibration = GetMatrix4x4(inputData.pmd.matrix);
                                 return true;

@@ -500,6 +500,10 @@ namespace Melreren
             }
             
 
+            // isRunning is read before isDone: Run sets isDone first, so a detection that ends in
+            // between has its events fired before true is returned, never after.
+            bool finished = !(isRunning);
+
             // isDone stays true until the next Detect call. OnFinished clears detectionEvents, so
             // the same results are never fired twice.
             if (isDone)
@@ -507,7 +511,7 @@ namespace Melreren
                 OnFinished();
             }
 
-            return !(isRunning);
+            return finished;
         }
 
         private void OnFinished()

@@ -48,6 +48,20 @@ public class CalibrationTests
     }
 
     [Fact]
+    public void ASectionWithoutAMatrixCountsAsMissing()
+    {
+        // Unity's JsonUtility creates every section, present in the text or not.
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, "{\"left\":{},\"right\":{\"matrix\":[]},\"pmd\":{}}");
+
+        Assert.False(GetEyesMatrices(path, out Matrix4x4 left, out Matrix4x4 right));
+        Assert.False(GetCalibrationMatrix(path, CalibrationType.PMD_SENSOR, out Matrix4x4 sensor));
+        File.WriteAllText(path, "{\"left\":{\"matrix\":[" + string.Join(",", Enumerable.Range(0, 16)) + "]},\"right\":{}}");
+        Assert.False(GetEyesMatrices(path, out left, out right));
+        AssertIdentity(right);
+    }
+
+    [Fact]
     public void AnEyeTypeIsRefusedWithZero()
     {
         string path = Write(Path.GetTempFileName(), new CalibrationFile { left = Section(1), right = Section(101) });

@@ -1,3 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
 using Melreren;
 using Xunit;
 
@@ -86,5 +88,15 @@ public class RegistrationTests : AgapiTest
         Assert.True(agapi.SetPlanarKeyframePeriod(Pose.X001, 0.5f));
         Assert.False(agapi.SetPlanarKeyframePeriod(Pose.X001, -1));
         Assert.True(agapi.SetDetectBothHands(Pose.P001, false));
+    }
+
+    [Fact]
+    public void MultiThreadingIsSentAsAsked()
+    {
+        IntPtr multithreading = NativeLibrary.GetExport(NativeLibrary.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "libmelreren-agapi.so")), "multithreading");
+        Assert.True(agapi.SetMultiThreading(true));
+        Assert.Equal(1, Marshal.ReadInt32(multithreading));
+        Assert.True(agapi.SetMultiThreading(false));
+        Assert.Equal(0, Marshal.ReadInt32(multithreading));
     }
 }

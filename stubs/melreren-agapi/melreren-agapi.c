@@ -206,7 +206,8 @@ int agapi_remove_marker_format(const char *format)
 }
 
 /* Settings. */
-static uint32_t sensitivity, tracking = 1, threads_disabled, filtering;
+static uint32_t sensitivity, tracking = 1, filtering;
+uint32_t multithreading; /* exported: the tests read what the plug-in sent */
 static float filtering_factor, search_size_factor = 1;
 static int downscale_factor = 1, planar_alternate_mode;
 static uint32_t forced_mask[128], forced_enabled[128];
@@ -216,7 +217,7 @@ static float planar_keyframe_period[128];
 
 int agapi_set_sensitivity(uint32_t value) { SET(sensitivity, value); return 0; }
 int agapi_set_tracking(uint32_t enabled) { SET(tracking, enabled); return 0; }
-int agapi_set_multithreading(uint32_t value) { SET(threads_disabled, value); return 0; }
+int agapi_set_multithreading(uint32_t enable) { SET(multithreading, enable); return 0; }
 int agapi_set_filtering(uint32_t enable) { SET(filtering, enable); return 0; }
 void agapi_set_planar_alternate_mode(int enable) { SET(planar_alternate_mode, enable); }
 
