@@ -20,7 +20,7 @@ namespace Melreren
             private System.IntPtr _imagePtr = System.IntPtr.Zero;
             private byte[] _image = null;
 
-            public byte origin = (byte)0u;
+            public byte origin = 0;
 
             /// <summary>
             /// Byte-array frames take the row stride to be the width, so each row is assumed to be
@@ -449,11 +449,11 @@ namespace Melreren
         { return AgapiNative.SetSensitivity(sensitivity) == 0; }
         public bool SetTracking(bool enable)
         {
-            return AgapiNative.SetTracking(enable ? (uint)1 : (uint)0) == 0;
+            return AgapiNative.SetTracking(enable ? 1u : 0u) == 0;
         }
         public bool SetMultiThreading(bool enable)
         {
-            return AgapiNative.SetMultiThreading(enable ? (uint)1 : (uint)0) == 0;
+            return AgapiNative.SetMultiThreading(enable ? 1u : 0u) == 0;
         }
 
         public bool SetDetectBothHands(Pose pose, bool enable)
@@ -461,11 +461,11 @@ namespace Melreren
             // The same fixed mask is sent for every pose. Only the enable flag changes between
             // calls.
             uint forcedOrientationMask = 4128768u;
-            return AgapiNative.SetForcedOrientationsMask((uint)pose, forcedOrientationMask, enable ? (uint)1 : (uint)0) == 0;
+            return AgapiNative.SetForcedOrientationsMask((uint)pose, forcedOrientationMask, enable ? 1u : 0u) == 0;
         }
 
         public bool SetFiltering(bool enable)
-        { return AgapiNative.SetFiltering(enable ? (uint)1 : (uint)0) == 0; }
+        { return AgapiNative.SetFiltering(enable ? 1u : 0u) == 0; }
 
         /// <summary>
         /// The native result is discarded, so callers cannot tell whether the factor was accepted.
@@ -484,7 +484,7 @@ namespace Melreren
         /// The native result is discarded here as well.
         /// </summary>
         public void SetPlanarAlternateMode(bool enable)
-        { AgapiNative.SetPlanarAlternateMode(enable == true ? 1 : 0); }
+        { AgapiNative.SetPlanarAlternateMode(enable ? 1 : 0); }
         
    
         /// <summary>

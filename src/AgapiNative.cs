@@ -226,17 +226,14 @@ namespace Melreren
 		/// </summary>
 		public static string GetVersion()
 		{
-			var ptr = GetVersionImpl();
-			var str = Marshal.PtrToStringAnsi(ptr);
-			return str;
+			return Marshal.PtrToStringAnsi(GetVersionImpl());
 		}
 
 		[DllImport("melreren-agapi", EntryPoint = "agapi_pose_code2str")]
 		private static extern IntPtr GetPoseNameImpl(int pose);
 		public static string GetPoseName(int pose)
 		{
-			IntPtr ptr = GetPoseNameImpl(pose);
-			return Marshal.PtrToStringAnsi(ptr);
+			return Marshal.PtrToStringAnsi(GetPoseNameImpl(pose));
 		}
 
 		[DllImport("melreren-agapi", EntryPoint = "agapi_pose_str2code")]
@@ -246,8 +243,7 @@ namespace Melreren
 		private static extern IntPtr GetPathNameImpl(String name);
 		public static string GetPathName(string name)
 		{
-			IntPtr ptr = GetPathNameImpl(name);
-			return Marshal.PtrToStringAnsi(ptr);
+			return Marshal.PtrToStringAnsi(GetPathNameImpl(name));
 		}
 
 		public static AgapiNative.Event[] Detect(Agapi.Frame f)
@@ -355,8 +351,7 @@ namespace Melreren
 		private static extern IntPtr GetProductProfilesImpl();
 		public static string GetProductProfiles()
 		{
-			IntPtr ptr = GetProductProfilesImpl();
-			return Marshal.PtrToStringAnsi(ptr);
+			return Marshal.PtrToStringAnsi(GetProductProfilesImpl());
 		}
 
 		[DllImport("melreren-agapi", EntryPoint = "agapi_get_lib_version")]

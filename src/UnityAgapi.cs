@@ -502,7 +502,7 @@ namespace Melreren
 
             // isRunning is read before isDone: Run sets isDone first, so a detection that ends in
             // between has its events fired before true is returned, never after.
-            bool finished = !(isRunning);
+            bool finished = !isRunning;
 
             // isDone stays true until the next Detect call. OnFinished clears detectionEvents, so
             // the same results are never fired twice.
