@@ -460,8 +460,7 @@ namespace Melreren
         {
             // The same fixed mask is sent for every pose. Only the enable flag changes between
             // calls.
-            uint forcedOrientationMask = 4128768u;
-            return AgapiNative.SetForcedOrientationsMask((uint)pose, forcedOrientationMask, enable ? 1u : 0u) == 0;
+            return AgapiNative.SetForcedOrientationsMask((uint)pose, (uint)ItemOrientation.ALL, enable ? 1u : 0u) == 0;
         }
 
         public bool SetFiltering(bool enable)

@@ -88,7 +88,6 @@ namespace Melreren
         LEFT = (int)HORIZONTAL_LEFT | (int)VERTICAL_LEFT | (int)OBLIQUE_LEFT,    /**< From left */
         RIGHT = (int)HORIZONTAL_RIGHT | (int)VERTICAL_RIGHT | (int)OBLIQUE_RIGHT, /**< From right */
         ALL = (int)LEFT | (int)RIGHT,    /**< Any direction */
-        ANGLE_SIDE = ALL,                /**< Any angle on either side */
     }
 
     /** Enum for narrowing event filters on the pose events

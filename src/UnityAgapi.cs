@@ -435,13 +435,12 @@ namespace Melreren
         {
             motionPathEnabled = false;
             motionDisableTime = Time.realtimeSinceStartup;
-            // Unregister doesn't seem to work so we overwrite with orientation none.
+            // Unregister doesn't seem to work so we clear the M001 depth paths with action 0.
             // This cannot conflict with other paths since M001 does not include them.
-            uint noneOrientation = 3;
             int status =  AgapiNative.RegisterPath(
                          (uint)Pose.M001,
-                         (uint)ItemOrientation.ANGLE_SIDE,
-                         noneOrientation,
+                         (uint)ItemOrientation.ALL,
+                         (uint)Path.DEPTH,
                          0);
             return status == 0;
         }
@@ -449,11 +448,10 @@ namespace Melreren
         private bool EnableMotionPathRegistrations()
         {
             motionPathEnabled = true;
-            uint noneOrientation = 3;
             int status = AgapiNative.RegisterPath(
                 (uint)Pose.M001,
-                (uint)ItemOrientation.ANGLE_SIDE,
-                noneOrientation,
+                (uint)ItemOrientation.ALL,
+                (uint)Path.DEPTH,
                 motionPathRegisterCount);
             return status == 0;
         }
