@@ -51,12 +51,12 @@ public class CalibrationTests
     public void ASectionWithoutAMatrixCountsAsMissing()
     {
         // Unity's JsonUtility creates every section, present in the text or not.
-        string path = Path.GetTempFileName();
-        File.WriteAllText(path, "{\"left\":{},\"right\":{\"matrix\":[]},\"pmd\":{}}");
+        var empty = new CalibrationFile.CalibratedData();
+        string path = Write(Path.GetTempFileName(), new CalibrationFile { left = empty, right = new CalibrationFile.CalibratedData { matrix = new List<float>() }, pmd = empty });
 
         Assert.False(GetEyesMatrices(path, out Matrix4x4 left, out Matrix4x4 right));
         Assert.False(GetCalibrationMatrix(path, CalibrationType.PMD_SENSOR, out Matrix4x4 sensor));
-        File.WriteAllText(path, "{\"left\":{\"matrix\":[" + string.Join(",", Enumerable.Range(0, 16)) + "]},\"right\":{}}");
+        Write(path, new CalibrationFile { left = Section(1), right = empty });
         Assert.False(GetEyesMatrices(path, out left, out right));
         AssertIdentity(right);
     }
